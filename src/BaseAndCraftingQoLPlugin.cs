@@ -59,6 +59,10 @@ namespace BaseAndCraftingQoL
 
         internal static ConfigEntry<bool> SafeIdolUpgradeEnabled;
 
+        internal static ConfigEntry<bool> HotTubBuffEnabled;
+        internal static ConfigEntry<bool> RequireHotTubLit;
+        internal static ConfigEntry<float> HotTubSoakRadius;
+
         internal static ConfigEntry<bool> FastTeleportEnabled;
         internal static ConfigEntry<float> MinFadeDelay;
         internal static ConfigEntry<float> MinDistantWait;
@@ -102,6 +106,10 @@ namespace BaseAndCraftingQoL
 
             SafeIdolUpgradeEnabled = Config.Bind("5_SafeIdolUpgrade", "Enabled", true, "At the Forge of Potential, failed idol upgrades only consume the idol.");
 
+            HotTubBuffEnabled = Config.Bind("6_HotTubBuff", "Enabled", true, "Soaking in a hot tub gives your highest comfort level ever reached.");
+            RequireHotTubLit = Config.Bind("6_HotTubBuff", "RequireLit", true, "Only lit (fueled) hot tubs count.");
+            HotTubSoakRadius = Config.Bind("6_HotTubBuff", "SoakRadius", 2f, "Max horizontal distance (m) from a hot tub that counts as soaking.");
+
             FastTeleportEnabled = Config.Bind("7_FastTeleport", "Enabled", true, "Remove artificial 2s/8s portal teleport delays.");
             MinFadeDelay = Config.Bind("7_FastTeleport", "MinFadeDelay", 0.15f, "Initial delay (seconds) before moving to destination.");
             MinDistantWait = Config.Bind("7_FastTeleport", "MinDistantWait", 0.25f, "Minimum wait (seconds) on distant teleports.");
@@ -116,6 +124,7 @@ namespace BaseAndCraftingQoL
             _harmony.PatchAll(typeof(DismantlePatches));
             _harmony.PatchAll(typeof(SmelterPatches));
             _harmony.PatchAll(typeof(FermenterPatches));
+            _harmony.PatchAll(typeof(HotTubPatches));
             _harmony.PatchAll(typeof(IdolUpgradePatches));
             _harmony.PatchAll(typeof(TeleportPatches));
             _harmony.PatchAll(typeof(PrecisionMiningPatches));
