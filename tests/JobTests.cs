@@ -99,7 +99,8 @@ namespace BaseAndCraftingQoL.Tests
             Light[] lights = Enumerable.Range(1, 6).Select(i => FlickerLight(new Vector3(i * 2f, 0f, 0f))).ToArray();
             Light distant = FlickerLight(new Vector3(60f, 0f, 0f));
             EngineLoop.RunFrame(0.6f);
-            Assert.Equal(new[] { 4, 4, 4, 4, 0, 0 }.Select(n => n == 4 ? LightShadows.Soft : LightShadows.None), lights.Select(l => l.shadows));
+            LightShadows on = LightShadows.Soft, off = LightShadows.None;
+            Assert.Equal(new[] { on, on, on, on, off, off }, lights.Select(l => l.shadows));
             Assert.Equal(LightShadows.None, distant.shadows);
             world.Player.transform.position = distant.transform.position;
             EngineLoop.RunFrame(0.6f);
