@@ -165,8 +165,6 @@ public class Smelter : MonoBehaviour
 
     public int GetQueueSize() => m_queue.Count;
 
-    public float GetFuel() => m_fuel;
-
     public bool OnAddOre(Humanoid user, ItemDrop.ItemData item)
     {
         if (GetQueueSize() >= m_maxOre)
