@@ -74,9 +74,10 @@ namespace BaseAndCraftingQoL
         {
             if (player == null) return false;
             bool requireLit = BaseAndCraftingQoLPlugin.RequireHotTubLit.Value;
-            // Sitting in a tub chair returns true early. When lighting is required, the Fireplace
-            // above the chair must be burning; if it isn't, the distance scan below still runs.
-            if (player.IsAttached() && _satChair != null && IsHotTubObject(_satChair))
+            // Sitting in a tub chair, the one the player is attached to now, returns true early.
+            // When lighting is required, the Fireplace above the chair must be burning; if it
+            // isn't, the distance scan below still runs.
+            if (player.IsAttached() && _satChair != null && player.m_attachPoint != null && player.m_attachPoint.GetComponentInParent<Chair>() == _satChair && IsHotTubObject(_satChair))
             {
                 if (!requireLit) return true;
                 Fireplace fuelDrum = _satChair.GetComponentInParent<Fireplace>();

@@ -30,6 +30,8 @@ public class Player : Humanoid
     /// <summary>The piece under the build tool's crosshair.</summary>
     public Piece m_hoveringPiece;
     private bool m_attached;
+    /// <summary>The transform the player is attached to.</summary>
+    public Transform m_attachPoint;
     private bool m_teleporting;
     private bool m_distantTeleport;
     private float m_teleportTimer;
@@ -52,6 +54,7 @@ public class Player : Humanoid
     public void AttachStart(Transform attachPoint)
     {
         m_attached = true;
+        m_attachPoint = attachPoint;
         transform.position = attachPoint.position;
     }
 

@@ -202,6 +202,10 @@ namespace BaseAndCraftingQoL.Tests
             Assert.Equal(6, SE_Rested.CalculateComfortLevel(false, world.Player.transform.position));
             tub.Set(ZDOVars.s_fuel, 0f);
             Assert.Equal(1, SE_Rested.CalculateComfortLevel(world.Player));
+            // Attached to a ship far away after leaving the seat: not soaking.
+            tub.Set(ZDOVars.s_fuel, 1f);
+            world.Player.AttachStart(World.Spawn<Ship>("ship", new Vector3(-100f, 0f, 0f)).transform);
+            Assert.Equal(1, SE_Rested.CalculateComfortLevel(world.Player));
         }
 
         [Fact]
