@@ -80,13 +80,13 @@ namespace BaseAndCraftingQoL
             if (player.IsAttached() && _satChair != null && player.m_attachPoint != null && player.m_attachPoint.GetComponentInParent<Chair>() == _satChair && IsHotTubObject(_satChair))
             {
                 if (!requireLit) return true;
-                Fireplace fuelDrum = _satChair.GetComponentInParent<Fireplace>();
-                if (fuelDrum != null && fuelDrum.IsBurning()) return true;
+                Fireplace fireplace = _satChair.GetComponentInParent<Fireplace>();
+                if (fireplace != null && fireplace.IsBurning()) return true;
             }
             // Destroyed Unity objects compare equal to null, so this drops tubs that have been
             // removed from the world.
             ActiveHotTubs.RemoveAll(f => f == null);
-            float raduis = Mathf.Max(0.5f, BaseAndCraftingQoLPlugin.HotTubSoakRadius.Value);
+            float radius = Mathf.Max(0.5f, BaseAndCraftingQoLPlugin.HotTubSoakRadius.Value);
             Vector3 playerPos = player.transform.position;
             foreach (var fp in ActiveHotTubs)
             {
@@ -103,7 +103,7 @@ namespace BaseAndCraftingQoL
                 // The horizontal distance must be within the radius and the height difference
                 // within 2.2. For example, with radius 2, a player 1.5 away horizontally and 1
                 // above the tub counts as soaking.
-                if (Utils.DistanceXZ(playerPos, hotTubPos) <= raduis && Mathf.Abs(playerPos.y - hotTubPos.y) <= 2.2f)
+                if (Utils.DistanceXZ(playerPos, hotTubPos) <= radius && Mathf.Abs(playerPos.y - hotTubPos.y) <= 2.2f)
                 {
                     return true;
                 }
