@@ -10,8 +10,6 @@ namespace BaseAndCraftingQoL
 {
     internal static class HotTubPatches
     {
-        // --- 1. Track Active Hot Tubs ---
-
         [HarmonyPatch(typeof(Fireplace), "Awake")]
         [HarmonyPostfix]
         private static void FireplaceAwakePostfix(Fireplace __instance)
@@ -30,9 +28,6 @@ namespace BaseAndCraftingQoL
             }
         }
 
-
-        // --- 2. Apply Comfort for Local Player ---
-
         [HarmonyPatch(typeof(SE_Rested), "CalculateComfortLevel", new System.Type[] { typeof(Player) })]
         [HarmonyPostfix]
         private static void CalculateComfortLevelPlayerPostfix(Player player, ref int __result)
@@ -48,22 +43,22 @@ namespace BaseAndCraftingQoL
             ApplyHotTubComfort(Player.m_localPlayer, ref __result);
         }
 
-        private static void ApplyHotTubComfort(Player player, ref int __result)
+        private static void ApplyHotTubComfort(Player player, ref int comfort)
         {
             // Does nothing when the buff is disabled or for any player other than the local one.
             if (!BaseAndCraftingQoLPlugin.HotTubBuffEnabled.Value || player == null || player != Player.m_localPlayer) return;
 
             // The maximum is updated on every calculation, even outside a tub, so comfort reached
             // anywhere raises the remembered value.
-            int maxComfort = HotTubTracker.UpdateAndGetMaxComfort(player, __result);
+            int maxComfort = HotTubTracker.UpdateAndGetMaxComfort(player, comfort);
 
             if (HotTubTracker.IsPlayerInHotTub(player))
             {
                 // Only ever raises the result. For example, a calculated 4 with a remembered 9
                 // becomes 9 while soaking.
-                if (maxComfort > __result)
+                if (maxComfort > comfort)
                 {
-                    __result = maxComfort;
+                    comfort = maxComfort;
                 }
             }
         }
