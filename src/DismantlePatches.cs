@@ -119,7 +119,7 @@ namespace BaseAndCraftingQoL
 
             // m_players is read by reflection; if the field is missing or not a List<Player>,
             // passengers is null and removal is allowed.
-            var passengers = ShipPlayersField?.GetValue(__instance) as System.Collections.Generic.List<Player>;
+            var passengers = ShipPlayersField?.GetValue(__instance) as List<Player>;
             if (passengers != null)
             {
                 foreach (Player player in passengers)
